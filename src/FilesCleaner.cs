@@ -101,9 +101,9 @@ namespace Evveto.A2Go.SupportFilesCleaner
                 }//end for
             }//end if
 
-            // This tidies the histories folder, not the logs folder, so an empty logs folder stays
-            // after log cleanup.
-            this.RemoveEmptyDirectory(archiveFolderHelper.HistoriesFolderPath);
+            // Runs after the deletions, so the logs folder is removed only when no files are left
+            // directly inside it.
+            this.RemoveEmptyDirectory(archiveFolderHelper.IncrementalLogsFolderPath);
         }
         /// <summary>
         /// Deletes every history except those ArchiveAnalyzer marked as newer than the index build
