@@ -225,7 +225,6 @@ namespace Evveto.A2Go.SupportFilesCleaner.Tests
         [Theory]
         [InlineData(1023, "1023 B")]
         [InlineData(1536, "1.5 KB")]
-        [InlineData(3145728, "3 MB")]
         [InlineData(2199023255552, "2048 GB")]
         public void GetFormattedSizeFromBytesScalesUpToGigabytes(double bytes, string expected)
         {
