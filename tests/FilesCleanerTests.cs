@@ -21,7 +21,7 @@ namespace Evveto.A2Go.SupportFilesCleaner.Tests
             if (Directory.Exists(this.root)) Directory.Delete(this.root, true);
         }
 
-        private string NewArchive(string exported = "2024-03-05T12:00:00", string builtOn = "2024-03-01T10:00:00", int datFiles = 2)
+        private string NewArchive(string exported = "2024-03-05T12:00:00", int datFiles = 2)
         {
             string media = Path.Combine(this.root, "media-01");
             Directory.CreateDirectory(Path.Combine(media, "_viewer"));
@@ -35,9 +35,9 @@ namespace Evveto.A2Go.SupportFilesCleaner.Tests
                 string.Format("<mailbox><folder exported=\"{0}\"/><folder/></mailbox>", exported));
             for (int i = 0; i < datFiles; i++)
                 File.WriteAllText(Path.Combine(media, "_index", "dat", i + ".dat"), "x");
-            File.WriteAllText(Path.Combine(media, "_index", "inf", "fields.xml"), string.Format(
-                "<custom-fields built-on=\"{0}\" built-with=\"Indexer, Version=2.1.0.5, Culture=neutral\">" +
-                "<custom-field name=\"Project\"/><custom-field name=\"Project\"/><custom-field name=\"Client\"/></custom-fields>", builtOn));
+            File.WriteAllText(Path.Combine(media, "_index", "inf", "fields.xml"),
+                "<custom-fields built-on=\"2024-03-01T10:00:00\" built-with=\"Indexer, Version=2.1.0.5, Culture=neutral\">" +
+                "<custom-field name=\"Project\"/><custom-field name=\"Project\"/><custom-field name=\"Client\"/></custom-fields>");
             return this.root;
         }
 
