@@ -101,8 +101,8 @@ namespace Evveto.A2Go.SupportFilesCleaner
                 }//end for
             }//end if
 
-            // Runs after the deletions, so the logs folder is removed only when no files are left
-            // directly inside it.
+            // Runs after the deletions, so the logs folder is removed only when nothing is left
+            // inside it.
             this.RemoveEmptyDirectory(archiveFolderHelper.IncrementalLogsFolderPath);
         }
         /// <summary>
@@ -144,20 +144,19 @@ namespace Evveto.A2Go.SupportFilesCleaner
                 }//end for
             }//end if
 
-            // Runs after the deletions, so the histories folder is removed only when no files are
-            // left directly inside it.
+            // Runs after the deletions, so the histories folder is removed only when nothing is
+            // left inside it.
             this.RemoveEmptyDirectory(archiveFolderHelper.HistoriesFolderPath);
         }
         /// <summary>
-        /// Only files directly in the folder are checked. The recursive delete still removes any
-        /// subfolders, even ones that hold files.
+        /// Files and subfolders are both checked, so a folder that still holds anything is kept.
         /// </summary>
         private void RemoveEmptyDirectory(string dirPath)
         {
             DirectoryInfo dirInfo = new DirectoryInfo(dirPath);
             if (dirInfo.Exists)
             {
-                FileInfo[] files = dirInfo.GetFiles("*.*");
+                FileSystemInfo[] files = dirInfo.GetFileSystemInfos();
 
                 if (files.Length == 0)
                 {

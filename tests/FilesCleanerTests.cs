@@ -134,6 +134,19 @@ namespace Evveto.A2Go.SupportFilesCleaner.Tests
             Assert.Equal(new[] { "20240302T100000", "20240302T100000.xml" }, this.Remaining("history"));
         }
 
+        [Fact]
+        public void CleanupHistoriesKeepsTheFolderWhileDataIsLeftInIt()
+        {
+            string archive = this.NewArchive();
+            this.AddHistory("20240210T100000");
+            Directory.CreateDirectory(Path.Combine(archive, "update", "history", "20240301T100000"));
+            File.WriteAllText(Path.Combine(archive, "update", "history", "20240301T100000", "data.bin"), "x");
+
+            Clean(archive, false, true);
+
+            Assert.True(File.Exists(Path.Combine(archive, "update", "history", "20240301T100000", "data.bin")));
+        }
+
         [Theory]
         [InlineData("2024-03-05T12:00:00", 2, new[] { "20240302T100000", "20240302T100000.xml" })]
         [InlineData("2024-02-20T12:00:00", 2, new string[0])]
