@@ -468,9 +468,10 @@ namespace Evveto.A2Go.SupportFilesCleaner
             }
             catch (Exception ex)
             {
-                // An unexpected exception leaves endProcessWithError false. The end event still
-                // fires through finally, with whatever result was reached.
+                // The end event still fires through finally, with whatever result was reached,
+                // and asks for a review.
                 this.ErrorMessage = ex.ToString();
+                endProcessWithError = true;
             }
             finally
             {
