@@ -117,10 +117,11 @@ namespace Evveto.A2Go.SupportFilesCleaner
 
                     foreach (FileInfo file in files)
                     {
-                        if (this.ReadArchiveExportDateFromXmlLogFile(file.FullName, out exportDate))
+                        if (this.ReadArchiveExportDateFromXmlLogFile(file.FullName, out exportDate) &&
+                            !this.IncrementalLogsList.ContainsKey(exportDate))
                         {
-                            // Add throws if two logs carry the same export date. The catch below
-                            // then drops the rest of the scan.
+                            // A second log with the same export date is left out (and left in
+                            // place), so the scan goes on.
                             this.IncrementalLogsList.Add(
                                 exportDate,
                                 Path.GetFileNameWithoutExtension(file.FullName)
