@@ -107,30 +107,30 @@ namespace Evveto.A2Go.SupportFilesCleaner
                     return false;
                 }
 
-                DirectoryInfo m = new DirectoryInfo(this.mediaFolder);
-                DirectoryInfo v = new DirectoryInfo(this.viewerFolder);
-                DirectoryInfo d = new DirectoryInfo(this.metadataFolder);
-                DirectoryInfo p = new DirectoryInfo(this.parentFolder);
+                DirectoryInfo mediaDir = new DirectoryInfo(this.mediaFolder);
+                DirectoryInfo viewerDir = new DirectoryInfo(this.viewerFolder);
+                DirectoryInfo metadataDir = new DirectoryInfo(this.metadataFolder);
+                DirectoryInfo parentDir = new DirectoryInfo(this.parentFolder);
 
-                this.isWritable = this.GetDirectoryIsWritable(p);
+                this.isWritable = this.GetDirectoryIsWritable(parentDir);
 
                 //Locate Index
-                DirectoryInfo[] allMiaDirs = p.GetDirectories("media-??");
-                foreach(DirectoryInfo d2 in allMiaDirs)
+                DirectoryInfo[] allMediaDirs = parentDir.GetDirectories("media-??");
+                foreach(DirectoryInfo otherMediaDir in allMediaDirs)
                 {
-                    DirectoryInfo di = new DirectoryInfo(Path.Combine(d2.FullName, "_index"));
-                    if (di.Exists)
+                    DirectoryInfo indexDir = new DirectoryInfo(Path.Combine(otherMediaDir.FullName, "_index"));
+                    if (indexDir.Exists)
                     {
-                        DirectoryInfo dat = new DirectoryInfo(Path.Combine(di.FullName, "dat"));
-                        if (dat.Exists)
+                        DirectoryInfo datDir = new DirectoryInfo(Path.Combine(indexDir.FullName, "dat"));
+                        if (datDir.Exists)
                         {
-                            FileInfo[] fs = dat.GetFiles();
+                            FileInfo[] datFiles = datDir.GetFiles();
                             // An index counts only when its dat folder holds at least two files,
                             // so an empty or one-file index is ignored.
-                            if (fs.Length > 1)
+                            if (datFiles.Length > 1)
                             {
                                 this.indexFound = true;
-                                this.indexFolder = di.FullName;
+                                this.indexFolder = indexDir.FullName;
                                 break;
                             }
                         }
@@ -138,7 +138,7 @@ namespace Evveto.A2Go.SupportFilesCleaner
                 }
 
                 // The folder is valid only when all four resolved folders exist on disk.
-                return m.Exists && v.Exists && d.Exists && p.Exists;
+                return mediaDir.Exists && viewerDir.Exists && metadataDir.Exists && parentDir.Exists;
             }
             catch
             {
@@ -164,8 +164,8 @@ namespace Evveto.A2Go.SupportFilesCleaner
                 string tempFileName = Path.Combine(dir.FullName, "000.tmp");
 
                 //create temp file
-                FileStream f = new FileStream(tempFileName, FileMode.Create);
-                f.Close();
+                FileStream tempFile = new FileStream(tempFileName, FileMode.Create);
+                tempFile.Close();
 
                 //remove temp file
                 FileInfo info = new FileInfo(tempFileName);

@@ -244,9 +244,9 @@ namespace Evveto.A2Go.SupportFilesCleaner
         /// </summary>
         private string GetDateTimeStamp()
         {
-            DateTime x = DateTime.Now;
-            return string.Format("{0}-{1}-{2} {3}:{4}:{5}.{6}      [I]", x.Year.ToString("0000"), x.Month.ToString("00"), x.Day.ToString("00"),
-                x.Hour.ToString("00"), x.Minute.ToString("00"), x.Second.ToString("00"), x.Millisecond.ToString("0000"));
+            DateTime now = DateTime.Now;
+            return string.Format("{0}-{1}-{2} {3}:{4}:{5}.{6}      [I]", now.Year.ToString("0000"), now.Month.ToString("00"), now.Day.ToString("00"),
+                now.Hour.ToString("00"), now.Minute.ToString("00"), now.Second.ToString("00"), now.Millisecond.ToString("0000"));
         }
         /// <summary>
         /// Writes only when exactly one "*-log.txt" file is found in the archive folder. With none
