@@ -4,7 +4,6 @@ namespace Evveto.A2Go.SupportFilesCleaner
     using System;
     using System.Collections.Specialized;
     using System.IO;
-    using System.Threading;
     using System.Linq;
     #endregion
 
@@ -20,9 +19,6 @@ namespace Evveto.A2Go.SupportFilesCleaner
         /// </summary>
         private StringCollection selectedLogs;
         private StringCollection selectedHistories;
-        private EventHandler beginProcessHandler;
-        private EventHandler<ItemProcessEvent> itemProcessHandler;
-        private EventHandler<ItemProcessEvent> endProcessHandler;
         /// <summary>
         /// Sets the option and path defaults and creates LogInfos, so Execute can call
         /// LogInfos.Clear without a null check.
@@ -39,21 +35,21 @@ namespace Evveto.A2Go.SupportFilesCleaner
         }
         private void OnBeginProcess()
         {
-            if (this.beginProcessHandler != null)
-                this.beginProcessHandler(null, EventArgs.Empty);
+            if (this.BeginProcess != null)
+                this.BeginProcess(null, EventArgs.Empty);
         }
         /// <summary>
         /// The sender is always null, so subscribers cannot tell which cleaner raised the event.
         /// </summary>
         private void OnEndProcess(string message, bool reviewRequired)
         {
-            if (this.endProcessHandler != null)
-                this.endProcessHandler(null, new ItemProcessEvent(message, reviewRequired));
+            if (this.EndProcess != null)
+                this.EndProcess(null, new ItemProcessEvent(message, reviewRequired));
         }
         private void OnItemProcess(string message, bool reviewRequired)
         {
-            if (this.itemProcessHandler != null)
-                this.itemProcessHandler(null, new ItemProcessEvent(message, reviewRequired));
+            if (this.ItemProcess != null)
+                this.ItemProcess(null, new ItemProcessEvent(message, reviewRequired));
         }
         #endregion
 
@@ -483,100 +479,17 @@ namespace Evveto.A2Go.SupportFilesCleaner
         /// <summary>
         /// Occured to indicate processing initialization started
         /// </summary>
-        public event EventHandler BeginProcess
-        {
-            // This is a lock-free add. The loop retries the CompareExchange until no other thread
-            // has swapped the delegate in between, so a concurrent subscription is never lost.
-            add
-            {
-                EventHandler handler = this.beginProcessHandler;
-                EventHandler handler2;
-                do
-                {
-                    handler2 = handler;
-                    EventHandler value2 = (EventHandler)Delegate.Combine(handler2, value);
-                    handler = Interlocked.CompareExchange<EventHandler>(ref this.beginProcessHandler, value2, handler2);
-                }
-                while (handler != handler2);
-            }
-            // This is a lock-free remove that uses the same compare-and-retry loop as add.
-            remove
-            {
-                EventHandler handler = this.beginProcessHandler;
-                EventHandler handler2;
-                do
-                {
-                    handler2 = handler;
-                    EventHandler value2 = (EventHandler)Delegate.Remove(handler2, value);
-                    handler = Interlocked.CompareExchange<EventHandler>(ref this.beginProcessHandler, value2, handler2);
-                }
-                while (handler != handler2);
-            }
-        }
+        public event EventHandler BeginProcess;
 
         /// <summary>
         /// Occured when an item is cleaned
         /// </summary>
-        public event EventHandler<ItemProcessEvent> ItemProcess
-        {
-            // Uses the same lock-free compare-and-retry subscription as BeginProcess.
-            add
-            {
-                EventHandler<ItemProcessEvent> handler = this.itemProcessHandler;
-                EventHandler<ItemProcessEvent> handler2;
-                do
-                {
-                    handler2 = handler;
-                    EventHandler<ItemProcessEvent> value2 = (EventHandler<ItemProcessEvent>)Delegate.Combine(handler2, value);
-                    handler = Interlocked.CompareExchange<EventHandler<ItemProcessEvent>>(ref this.itemProcessHandler, value2, handler2);
-                }
-                while (handler != handler2);
-            }
-            remove
-            {
-                EventHandler<ItemProcessEvent> handler = this.itemProcessHandler;
-                EventHandler<ItemProcessEvent> handler2;
-                do
-                {
-                    handler2 = handler;
-                    EventHandler<ItemProcessEvent> value2 = (EventHandler<ItemProcessEvent>)Delegate.Remove(handler2, value);
-                    handler = Interlocked.CompareExchange<EventHandler<ItemProcessEvent>>(ref this.itemProcessHandler, value2, handler2);
-                }
-                while (handler != handler2);
-            }
-        }
+        public event EventHandler<ItemProcessEvent> ItemProcess;
 
         /// <summary>
         /// Occured when all items are cleaned
         /// </summary>
-        public event EventHandler<ItemProcessEvent> EndProcess
-        {
-            // Uses the same lock-free compare-and-retry subscription as BeginProcess.
-            add
-            {
-                EventHandler<ItemProcessEvent> handler = this.endProcessHandler;
-                EventHandler<ItemProcessEvent> handler2;
-                do
-                {
-                    handler2 = handler;
-                    EventHandler<ItemProcessEvent> value2 = (EventHandler<ItemProcessEvent>)Delegate.Combine(handler2, value);
-                    handler = Interlocked.CompareExchange<EventHandler<ItemProcessEvent>>(ref this.endProcessHandler, value2, handler2);
-                }
-                while (handler != handler2);
-            }
-            remove
-            {
-                EventHandler<ItemProcessEvent> handler = this.endProcessHandler;
-                EventHandler<ItemProcessEvent> handler2;
-                do
-                {
-                    handler2 = handler;
-                    EventHandler<ItemProcessEvent> value2 = (EventHandler<ItemProcessEvent>)Delegate.Remove(handler2, value);
-                    handler = Interlocked.CompareExchange<EventHandler<ItemProcessEvent>>(ref this.endProcessHandler, value2, handler2);
-                }
-                while (handler != handler2);
-            }
-        }
+        public event EventHandler<ItemProcessEvent> EndProcess;
         #endregion
         #endregion
     }
