@@ -152,9 +152,9 @@ namespace Evveto.A2Go.SupportFilesCleaner
             DirectoryInfo dirInfo = new DirectoryInfo(dirPath);
             if (dirInfo.Exists)
             {
-                FileSystemInfo[] files = dirInfo.GetFileSystemInfos();
+                FileSystemInfo[] entries = dirInfo.GetFileSystemInfos();
 
-                if (files.Length == 0)
+                if (entries.Length == 0)
                 {
                     dirInfo.Delete(true);
                 }
@@ -264,8 +264,8 @@ namespace Evveto.A2Go.SupportFilesCleaner
                         {
                             // Two bare timestamp lines come first and act as a separator before
                             // the header line.
-                            logFile.WriteLine(string.Format("{0}", this.GetDateTimeStamp()));
-                            logFile.WriteLine(string.Format("{0}", this.GetDateTimeStamp()));
+                            logFile.WriteLine(this.GetDateTimeStamp());
+                            logFile.WriteLine(this.GetDateTimeStamp());
                             logFile.WriteLine(string.Format("{0} Support files cleanup information (Appended by the support files cleaner utility)",
                                   this.GetDateTimeStamp())
                            );
