@@ -116,9 +116,9 @@ namespace Evveto.A2Go.SupportFilesCleaner
 
                 //Locate Index
                 DirectoryInfo[] allMediaDirs = parentDir.GetDirectories("media-??");
-                foreach(DirectoryInfo otherMediaDir in allMediaDirs)
+                foreach(DirectoryInfo archiveMediaDir in allMediaDirs)
                 {
-                    DirectoryInfo indexDir = new DirectoryInfo(Path.Combine(otherMediaDir.FullName, "_index"));
+                    DirectoryInfo indexDir = new DirectoryInfo(Path.Combine(archiveMediaDir.FullName, "_index"));
                     if (indexDir.Exists)
                     {
                         DirectoryInfo datDir = new DirectoryInfo(Path.Combine(indexDir.FullName, "dat"));
